@@ -467,17 +467,12 @@ namespace PelvoTia
             PauseButton.Source = BTN_Pause.GetImage(4);
             PauseButton.Visibility = System.Windows.Visibility.Visible;
             PlayButton.Visibility = System.Windows.Visibility.Hidden;
-            // The Play button is disabled after its first release and nothing here re-enables it.
-            PlayButton.IsEnabled = false;
 
         }
 
         private void PlayButton_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             PlayButton.Source = (BTN_Play.GetImage(1));
-            // A fixed absolute path; assigning it resets the track so a later playlist entry with
-            // this Uri will not restart.
-            CurrentTrack = new Uri(@"C:\Stuff\Media\Music\Videos\Sexede\50 Cent - Music Videos Fiesta.mpg");
             MainView.Play();
             ProgressTimer.Enabled = true;
         }
