@@ -106,6 +106,12 @@ namespace PelvoTia.Tests
             var script = new Keyword.Script { Url = Url, sRegEx = "Rain", Say = "never", FailSay = "No rain", Command = "never" };
 
             Assert.Equal(new[] { "say: No rain" }, Run(script));
+
+            // Without a FailSay, Say and Command go on with their groups empty.
+            script = new Keyword.Script { Url = Url, sRegEx = @"Rain: (\d+)", Say = "Rain {1}", Command = "show {1}" };
+            Assert.Equal(new[] { "say: Rain ", "command: show " }, Run(script));
+            script.Seek = "id=\"tomorrow\"";
+            Assert.Equal(new[] { "say: Rain ", "command: show " }, Run(script));
         }
 
         [Fact]

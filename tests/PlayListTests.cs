@@ -26,6 +26,14 @@ namespace PelvoTia.Tests
             Assert.Same(ten, list.GetNextEntry(two));
             Assert.Same(one, list.GetNextEntry(ten));
             Assert.Same(two, list["Ding"]);
+
+            // Names follow the tracks, and a name held twice finds one of its tracks.
+            list.Tracks.Remove(two);
+            var dong = Add(list, "3", "Dong");
+            Assert.False(list.NamedTracks.ContainsKey("Ding"));
+            Assert.Same(dong, list["Dong"]);
+            var again = Add(list, "4", "Dong");
+            Assert.Same(again, list["Dong"]);
         }
 
         [Fact]

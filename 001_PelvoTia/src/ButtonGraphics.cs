@@ -21,7 +21,7 @@ namespace PelvoTia
 			Assembly MyAssembly = Assembly.GetExecutingAssembly();
             using (Stream stream = MyAssembly.GetManifestResourceStream(Name))  // Name is the resource within the DLL
             {
-				src = BitmapFrame.Create(stream);
+				src = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             }
 		}
 		

@@ -294,7 +294,8 @@ namespace PelvoTia
 						else
 						{
 							// Without a FailSay, a failed match still falls through and speaks Say
-							// and sends Command, with no groups filled in.
+							// and sends Command, with each group empty.
+							GroupResult = new string[rx.GetGroupNumbers().Length];
 							if (!string.IsNullOrEmpty(this.FailSay))
 							{
 								this.DoSay(string.Format(this.FailSay, GroupResult));
@@ -304,6 +305,7 @@ namespace PelvoTia
 					}
 					else
 					{
+						GroupResult = new string[new Regex(this.sRegEx).GetGroupNumbers().Length];
 						if (!string.IsNullOrEmpty(this.FailSay))
 						{
 							this.DoSay(string.Format(this.FailSay, GroupResult));

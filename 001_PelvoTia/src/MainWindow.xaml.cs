@@ -45,22 +45,22 @@ namespace PelvoTia
 
             using (Stream imageStreamFill = thisExe.GetManifestResourceStream(rootNamespace + ".Resources.PANEL_Fill.png"))
             {
-                PlayControls.Background = new ImageBrush(BitmapFrame.Create(imageStreamFill));
+                PlayControls.Background = new ImageBrush(BitmapFrame.Create(imageStreamFill, BitmapCreateOptions.None, BitmapCacheOption.OnLoad));
             }
             
             using (Stream imageStreamLeft = thisExe.GetManifestResourceStream(rootNamespace + ".Resources.PANEL_Left.png"))
             {
-                PanelLeft.Source = BitmapFrame.Create(imageStreamLeft);
+                PanelLeft.Source = BitmapFrame.Create(imageStreamLeft, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             }
             
             using (Stream imageStreamRight = thisExe.GetManifestResourceStream(rootNamespace + ".Resources.PANEL_Right.png"))
             {
-                PanelRight.Source = BitmapFrame.Create(imageStreamRight);
+                PanelRight.Source = BitmapFrame.Create(imageStreamRight, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             }
             
             using (Stream imageStreamCenter = thisExe.GetManifestResourceStream(rootNamespace + ".Resources.PANEL_Center.png"))
             {
-                PanelCenter.Source = BitmapFrame.Create(imageStreamCenter);
+                PanelCenter.Source = BitmapFrame.Create(imageStreamCenter, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             }
 
             BTN_Play = new ButtonGraphics(rootNamespace + ".Resources.PlayButton.bmp");

@@ -93,14 +93,13 @@ namespace PelvoTia
         {
             get
             {
-                // The name map is rebuilt only when the counts differ, so a removal followed by an
-                // addition leaves stale names. Two tracks with the same Name make the rebuild
-                // throw.
-                if (_NamedTracks.Count != _Tracks.Count)
+                // The name map is rebuilt whenever it holds other entries than Tracks. Of two
+                // tracks with the same Name, the later one in play order is kept.
+                if (_NamedTracks.Count != _Tracks.Count || !_NamedTracks.Values.All(_Tracks.ContainsKey))
                 {
                     _NamedTracks.Clear();
                     foreach (PlayListEntry tracks in _Tracks.Keys)
-                        _NamedTracks.Add(tracks.Name, tracks);
+                        _NamedTracks[tracks.Name] = tracks;
                 }
                 return _NamedTracks;
             }

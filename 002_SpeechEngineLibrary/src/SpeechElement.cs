@@ -61,7 +61,7 @@ namespace SpeechEngineLibrary
         internal void RebuildGrammar(GrammarBuilder CommandGrammarBuilder)
         {
             // Pronunciations are alternatives; the follow-ups appended after them form a second,
-            // required slot.
+            // optional slot.
             CommandGrammarBuilder.Append(new Choices(_Pronounciations.ToArray()));
 
             // build up grammar for any options available under this one
@@ -76,7 +76,7 @@ namespace SpeechEngineLibrary
                     options.Add(optionsBuilder);
                 }
                 // append the set of options to the grammar builder
-                CommandGrammarBuilder.Append(options);
+                CommandGrammarBuilder.Append(options, 0, 1);
             }
         }
         /// <summary>
@@ -120,8 +120,9 @@ namespace SpeechEngineLibrary
                 {
                     foreach(SpeechElement sc in _FollowUps)
                     {
-                        if(sc.Match(ref word))
-                            return sc[word];
+                        string rest = word;
+                        if(sc.Match(ref rest) && sc[rest] != null)
+                            return sc[rest];
                     }
                     return null;
                 }
@@ -142,8 +143,9 @@ namespace SpeechEngineLibrary
         }
         public void FireMatch()
         {
-            if (_event != null)
-                _event(this);
+            SpeechMatch handler = _event;
+            if (handler != null)
+                handler(this);
         }
     }
 }

@@ -47,10 +47,12 @@ namespace SpeechEngineLibrary
             {
                 foreach (SpeechElement sc in _Commands)
                 {
-                    // Match shortens ID in place, so the remainder handed to the indexer excludes
-                    // the matched words.
-                    if (sc.Match(ref ID))
-                        return sc[ID];
+                    // Match shortens the copy in place, so the remainder handed to the indexer
+                    // excludes the matched words, and a command that resolves nothing leaves ID
+                    // whole for the next one.
+                    string rest = ID;
+                    if (sc.Match(ref rest) && sc[rest] != null)
+                        return sc[rest];
                 }
                 return null;
             }
@@ -86,6 +88,9 @@ namespace SpeechEngineLibrary
             }
             catch (Exception e)
             {
+                // The flag and the recognizer are reset, so a later enable retries with a new one.
+                speechEnabled = false;
+                if (appRecognizer != null) appRecognizer.Dispose();
                 throw new Exception("Exception caught when initializing SAPI. This application may not run correctly.\r\n\r\n" + e.ToString(), e);
             }
         }
@@ -133,7 +138,11 @@ namespace SpeechEngineLibrary
             if (!speechInitialized)
                 InitializeSpeech();
             else
+            {
                 RebuildGrammar();
+                // Disabling cancelled recognition, so it starts again here.
+                appRecognizer.RecognizeAsync(RecognizeMode.Multiple);
+            }
             return true;
         }
         bool DisableSpeech()
