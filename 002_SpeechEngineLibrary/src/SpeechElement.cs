@@ -121,8 +121,12 @@ namespace SpeechEngineLibrary
                     foreach(SpeechElement sc in _FollowUps)
                     {
                         string rest = word;
-                        if(sc.Match(ref rest) && sc[rest] != null)
-                            return sc[rest];
+                        if(sc.Match(ref rest))
+                        {
+                            SpeechElement found = sc[rest];
+                            if(found != null)
+                                return found;
+                        }
                     }
                     return null;
                 }

@@ -51,8 +51,12 @@ namespace SpeechEngineLibrary
                     // excludes the matched words, and a command that resolves nothing leaves ID
                     // whole for the next one.
                     string rest = ID;
-                    if (sc.Match(ref rest) && sc[rest] != null)
-                        return sc[rest];
+                    if (sc.Match(ref rest))
+                    {
+                        SpeechElement found = sc[rest];
+                        if (found != null)
+                            return found;
+                    }
                 }
                 return null;
             }
