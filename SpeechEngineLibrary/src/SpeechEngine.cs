@@ -117,16 +117,15 @@ namespace SpeechEngineLibrary
                 GrammarBuilder CommandGrammarBuilder = new GrammarBuilder();
 
                 sc.RebuildGrammar(CommandGrammarBuilder);
-                string debug = CommandGrammarBuilder.DebugShowPhrases;
-                Grammar PlayCommand_Grammar = new Grammar(CommandGrammarBuilder);
+                Grammar CommandGrammar = new Grammar(CommandGrammarBuilder);
                 // The handler is attached per grammar, so a recognition fires once for the grammar
                 // that produced it.
-                PlayCommand_Grammar.SpeechRecognized += new EventHandler<SpeechRecognizedEventArgs>(PlayCommand_SpeechRecognized);
-                appRecognizer.LoadGrammar(PlayCommand_Grammar);
+                CommandGrammar.SpeechRecognized += new EventHandler<SpeechRecognizedEventArgs>(Command_SpeechRecognized);
+                appRecognizer.LoadGrammar(CommandGrammar);
             }
         }
 
-        private void PlayCommand_SpeechRecognized(object sender, SpeechRecognizedEventArgs e)
+        private void Command_SpeechRecognized(object sender, SpeechRecognizedEventArgs e)
         {
             // A null result means the text matched no known chain; it is ignored rather than
             // raised.
