@@ -98,8 +98,8 @@ namespace PelvoTia
                 if (_NamedTracks.Count != _Tracks.Count || !_NamedTracks.Values.All(_Tracks.ContainsKey))
                 {
                     _NamedTracks.Clear();
-                    foreach (PlayListEntry tracks in _Tracks.Keys)
-                        _NamedTracks[tracks.Name] = tracks;
+                    foreach (PlayListEntry track in _Tracks.Keys)
+                        _NamedTracks[track.Name] = track;
                 }
                 return _NamedTracks;
             }
