@@ -332,9 +332,9 @@ namespace PelvoTia
                 // only when its name follows "Play".
                 SpeechElement sl = new SpeechElement(Play, pl.Name);
 
-                foreach (var pl_plist in pl.Pronounciations)
+                foreach (var pPlayList in pl.Pronounciations)
                 {
-                    sl.AddPronounciation(pl_plist);
+                    sl.AddPronounciation(pPlayList);
                 }
                 sl.TagObject = pl;
                 // Selecting a playlist is marshalled to the UI thread because the setter touches
