@@ -117,20 +117,27 @@ namespace SpeechEngineLibrary
                     return this;
                 // else if some followups start with this word, see if any of those matched
                 else
+                    return Resolve(_FollowUps, word);
+            }
+        }
+        /// <summary>
+        /// The deepest element named by the first of these elements whose pronunciation starts the
+        /// words and whose follow-ups resolve the rest, or null. Match shortens a copy, so an
+        /// element that resolves nothing leaves the words whole for the next one.
+        /// </summary>
+        internal static SpeechElement Resolve(IEnumerable<SpeechElement> elements, string words)
+        {
+            foreach (SpeechElement sc in elements)
+            {
+                string rest = words;
+                if (sc.Match(ref rest))
                 {
-                    foreach(SpeechElement sc in _FollowUps)
-                    {
-                        string rest = word;
-                        if(sc.Match(ref rest))
-                        {
-                            SpeechElement found = sc[rest];
-                            if(found != null)
-                                return found;
-                        }
-                    }
-                    return null;
+                    SpeechElement found = sc[rest];
+                    if (found != null)
+                        return found;
                 }
             }
+            return null;
         }
         public event SpeechMatch OnMatch
         {

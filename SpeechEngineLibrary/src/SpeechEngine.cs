@@ -45,20 +45,7 @@ namespace SpeechEngineLibrary
         {
             get
             {
-                foreach (SpeechElement sc in _Commands)
-                {
-                    // Match shortens the copy in place, so the remainder handed to the indexer
-                    // excludes the matched words, and a command that resolves nothing leaves ID
-                    // whole for the next one.
-                    string rest = ID;
-                    if (sc.Match(ref rest))
-                    {
-                        SpeechElement found = sc[rest];
-                        if (found != null)
-                            return found;
-                    }
-                }
-                return null;
+                return SpeechElement.Resolve(_Commands, ID);
             }
         }
         internal void AddCommand(SpeechElement speechElement)
