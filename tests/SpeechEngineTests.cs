@@ -14,6 +14,9 @@ namespace PelvoTia.Tests
             var play = new SpeechElement(engine, "Play");
             var playlist = new SpeechElement(play, "Sounds");
             playlist.AddPronounciation("Windows Sounds");
+            // Two keywords may share a pronunciation; a phrase the first can't finish goes on to
+            // the next.
+            var goodbye = new SpeechElement(new SpeechElement(engine, "Computer"), "Goodbye");
             var keyword = new SpeechElement(engine, "Computer");
             keyword.AddPronounciation("HAL");
             var script = new SpeechElement(keyword, "Hello");
@@ -23,6 +26,7 @@ namespace PelvoTia.Tests
             Assert.Same(playlist, engine["Play Windows Sounds"]);
             Assert.Same(script, engine["Computer Hello"]);
             Assert.Same(script, engine["HAL Hello"]);
+            Assert.Same(goodbye, engine["Computer Goodbye"]);
             Assert.Same(play, engine["Play"]);
             Assert.Null(engine["Player Sounds"]);
             Assert.Null(engine["Play Music"]);
